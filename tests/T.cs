@@ -14,7 +14,7 @@ static class T {
  public static readonly string Exe=Program.Executable,Stubs=Path.Combine(Path.GetTempPath(),"bravato-stubs-"+Guid.NewGuid().ToString("N"));
  static T() {
   string repo=Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"../../../.."));
-  Process.Start("cp","-r "+repo+"/stubs "+Stubs).WaitForExit();Process.Start("cp","-r "+repo+"/stubs/cores "+Path.Combine(Path.GetDirectoryName(Exe),"exts")).WaitForExit();
+  Process.Start("cp","-r "+repo+"/stubs "+Stubs).WaitForExit();Process.Start("cp","-r "+repo+"/stubs/cores/. "+Path.Combine(Path.GetDirectoryName(Exe),"exts")).WaitForExit();
   Environment.SetEnvironmentVariable("PATH",Stubs+":"+Environment.GetEnvironmentVariable("PATH"));Environment.SetEnvironmentVariable("NVIDIA_SMI_STATE",null);
  }
  public static string Root(string config=null){string root=Path.Combine(Path.GetTempPath(),"bravato-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(root);if(config!=null)File.WriteAllText(root+"/bravato.config",config.Replace('\'','"').Replace("CORES",Stubs+"/cores"));return root;}
