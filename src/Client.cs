@@ -126,7 +126,7 @@ public sealed class RuntimeState {
     if(map==null||J.Get(map,"running")==null)throw new InvalidDataException("核心状态数据不完整");
     // The cache holds a clone, so later edits to map leave it unchanged.
     last=J.Clone(map);loaded=true;
-   }catch(IOException){}catch(UnauthorizedAccessException){}catch(ArgumentException){}catch(InvalidOperationException){}
+   }catch(IOException){}catch(InvalidDataException){}catch(UnauthorizedAccessException){}catch(ArgumentException){}catch(InvalidOperationException){}
    if(!loaded)map=last==null?new Dictionary<string,object>():J.Clone(last);
    // A host that exits with code 0 gets no error unless it was running or ready. Any existing
    // error is kept.

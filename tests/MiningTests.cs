@@ -23,6 +23,7 @@ public class MiningTests {
  [Fact] public void FailingCoreIsRestartedAfterFiveSeconds() {
   string root=T.Root("{'core':'cpuhash','pool':'fail','cores_directory':'CORES'}");List<string> log;
   using(Engine engine=T.Engine(root,out log)){engine.Submit(new Dictionary<string,object>{{"cmd","start"}});Assert.True(T.Until(()=>{engine.Poll();lock(log)return log.Contains("挖矿核心未在运行，正在重启（第 1 次）");},20));Assert.Contains("挖矿核心已退出",log);}
+  File.WriteAllText(root+"/s.json","{}");Assert.True(J.B(new RuntimeState().Read(root+"/s.json",true,null,DateTime.UtcNow),"status_unavailable",false));
  }
  [Fact] public void LowHashrateForThreeMinutesRequestsRebootThroughShutdown() {
   var policy=new RecoveryPolicy();var settings=new Dictionary<string,object>{{"RebootSpeed",100}};DateTime t=DateTime.UtcNow;
