@@ -91,7 +91,7 @@ public sealed class RecoveryPolicy {
   if(busy||powerRequested)return "";
   // The value is compared in hours. For example, 12 requests a reboot after 12 hours of continuous
   // wanted mining.
-  double fixedMinutes=J.D(settings,"RebootInterval2",0);if(fixedMinutes>0&&(now-miningSince).TotalHours>=fixedMinutes){powerRequested=true;return "定时重启电脑：已连续运行 "+fixedMinutes+" 小时";}
+  double fixedHours=J.D(settings,"RebootInterval2",0);if(fixedHours>0&&(now-miningSince).TotalHours>=fixedHours){powerRequested=true;return "定时重启电脑：已连续运行 "+fixedHours+" 小时";}
   // While the host runs but its status can't be read, both timers clear, so a missing status file
   // triggers neither a restart nor a low-hashrate reboot.
   if(J.B(runtime,"running",false)&&J.B(runtime,"status_unavailable",false)){lowSince=failedSince=DateTime.MinValue;return "";}
