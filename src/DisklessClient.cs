@@ -234,12 +234,12 @@ namespace Bravato.Client {
 
   public sealed class DisklessSetupDialog : Bravato.Ui.LightForm {
     private readonly string templateFile;
-    private readonly System.Action<bool> setAutorun;
+    private readonly Action<bool> setAutorun;
     private readonly TextBox controller=new Bravato.Ui.LightTextBox(),directory=new Bravato.Ui.LightTextBox(),prefix=new Bravato.Ui.LightTextBox();
     private readonly CheckBox autorun=new CheckBox();
     private readonly Label result=new Label();
     public DisklessSetupDialog():this(DisklessClient.TemplateFile,delegate(bool value){SystemActions.SetAutorun(value,"");}){}
-    public DisklessSetupDialog(string file,System.Action<bool> startup) {
+    public DisklessSetupDialog(string file,Action<bool> startup) {
       templateFile=file;setAutorun=startup;
       this.OriginalChrome=true;
       Text="无盘部署设置";AutoScaleMode=AutoScaleMode.None;Font=new Font("微软雅黑", 12, FontStyle.Regular, GraphicsUnit.Pixel);ClientSize=new Size(550,410);FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;MinimizeBox=false;StartPosition=FormStartPosition.CenterScreen;
