@@ -18,7 +18,7 @@ namespace Bravato.Client {
     public static readonly bool Enabled=true;
     public const string UpdateMessage="无盘专用版请由管理员更新镜像或共享目录中的完整程序包，再重启客户端；普通客户端升级包不适用。";
     public static string Caption{get{return Enabled?"轻松矿工 - Windows 无盘专用版":"轻松矿工 - 为用户创造价值";}}
-    public static string VersionLabel{get{return "v5.0.34"+(Enabled?" 无盘专用":" 检查更新");}}
+    public static string VersionLabel{get{return "v"+Program.Version+(Enabled?" 无盘专用":" 检查更新");}}
     public static string AutorunName{get{return Enabled?"DalnezoDisklessClient":"BravatoClientReplica";}}
     public static string AutorunArguments(string root) {return Enabled?"":" --data "+J.Quote(root);}
     public static void RequireStandardUpdate(){if(Enabled)throw new InvalidOperationException(UpdateMessage);}
