@@ -262,7 +262,8 @@ namespace Bravato.Client {
       var template=DisklessClient.ReadTemplate(file);
       controller.Text=J.S(template,"controller","");directory.Text=J.S(template,"data_directory","%ProgramData%\\DalnezoDiskless\\devices");prefix.Text=J.S(template,"worker_prefix","bravato-");
     }
-    private void Field(string text,TextBox box,int y){Controls.Add(new Label {Text=text,Bounds=new Rectangle(20,y+3,100,25)});box.SetBounds(122,y,400,26);Controls.Add(box);}    private void Save(){bool saved=false;try {
+    private void Field(string text,TextBox box,int y){Controls.Add(new Label {Text=text,Bounds=new Rectangle(20,y+3,100,25)});box.SetBounds(122,y,400,26);Controls.Add(box);}
+    private void Save(){bool saved=false;try {
       var value=DisklessClient.ValidateTemplate(controller.Text.Trim(),directory.Text.Trim(),prefix.Text.Trim());
       DisklessClient.SaveTemplate(templateFile,value);saved=true;
       // Runs only after the template is written. The flag lets the error text tell that the
